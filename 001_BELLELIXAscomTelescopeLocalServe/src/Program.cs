@@ -539,7 +539,7 @@ namespace BELLELIX.Ascom.Telescope.LocalServer
             // Ensure the per-driver Settings key exists (Choose COM Port + behavior toggles).
             try
             {
-                BELLELIX.Ascom.Telescope.LocalServer.DriverSettings.Register();
+                BELLELIX.Ascom.Telescope.DriverSettings.Register();
             }
             catch
             {
@@ -561,7 +561,7 @@ namespace BELLELIX.Ascom.Telescope.LocalServer
             // Ensure the per-driver Settings key exists (Choose COM Port + behavior toggles).
             try
             {
-                BELLELIX.Ascom.Telescope.LocalServer.DriverSettings.Register();
+                BELLELIX.Ascom.Telescope.DriverSettings.Register();
             }
             catch
             {
@@ -580,7 +580,7 @@ namespace BELLELIX.Ascom.Telescope.LocalServer
         {
             try
             {
-                BELLELIX.Ascom.Telescope.LocalServer.DriverSettings.Unregister();
+                BELLELIX.Ascom.Telescope.DriverSettings.Unregister();
             }
             catch
             {
