@@ -1126,8 +1126,12 @@ namespace BELLELIX.Ascom.Telescope
                             confirmCount++;
                             if (confirmCount >= 2)
                             {
-                                // Refreshes the cached position on exit; if it was read under two
-                                // seconds ago, the cached value is kept.
+                                // Refreshes the cached position on exit, so a read right after
+                                // the slew gives the arrived position, not one from mid-slew.
+                                lock (_stateSync)
+                                {
+                                    _lastPositionUtc = DateTime.MinValue;
+                                }
                                 QueryEquatorialPosition(cmdGetRa, cmdGetDec, logger);
                                 return;
                             }
@@ -3408,7 +3412,7 @@ namespace BELLELIX.Ascom.Telescope
         }
 
         /// <summary>
-        /// Matches ":GG#" or ":GG", case-insensitively and after trimming.
+        /// Matches ":GG#" or ":GG" after trimming, case-sensitively: ":Gg#" is the site longitude.
         /// </summary>
         private static bool IsUtcOffsetReadCommand(string command)
         {
@@ -3417,8 +3421,8 @@ namespace BELLELIX.Ascom.Telescope
                 return false;
             }
             var normalized = command.Trim();
-            return string.Equals(normalized, ":GG#", StringComparison.OrdinalIgnoreCase) ||
-                   string.Equals(normalized, ":GG", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(normalized, ":GG#", StringComparison.Ordinal) ||
+                   string.Equals(normalized, ":GG", StringComparison.Ordinal);
         }
 
         /// <summary>
