@@ -5,8 +5,7 @@
  * a simulated mount (SimulatedMount) until it is killed, or, with --exit-on-eof, until its stdin
  * closes. The driver's Mono SerialPort needs build/libptyfix.so preloaded to open a pty.
  *
- *   mono build/MountSim.exe [--fast] [--motion-ms N] [--slew-ms N] [--park-ms N] [--home-ms N]
- *                           [--exit-on-eof] [--log]
+ *   mono build/MountSim.exe [--slew-ms N] [--park-ms N] [--home-ms N] [--exit-on-eof] [--log]
  *
  * Frames end at '#'. An unterminated frame (a raw command) is taken as whole after 100 ms of
  * quiet, or when the next write starts with ':' or '@'. Each reply goes out in one write, at once.
@@ -22,9 +21,7 @@ namespace BELLELIX.MountSim
     {
         private const string Usage =
             "usage: mono MountSim.exe [options]\n"
-            + "  --fast            short motions for tests: slew and home 800 ms, park 1500 ms\n"
-            + "  --motion-ms N     slew, park and home each take N ms (default 3000)\n"
-            + "  --slew-ms N, --park-ms N, --home-ms N   one motion's time\n"
+            + "  --slew-ms N, --park-ms N, --home-ms N   one motion's time (default 3000)\n"
             + "  --exit-on-eof     exit when stdin closes (default: serve until killed)\n"
             + "  --log             print each command and reply to stderr\n";
 
@@ -44,8 +41,6 @@ namespace BELLELIX.MountSim
                 {
                     switch (args[i])
                     {
-                        case "--fast": options.SlewMs = options.HomeMs = 800; options.ParkMs = 1500; break;
-                        case "--motion-ms": options.SlewMs = options.ParkMs = options.HomeMs = Milliseconds(args, ++i); break;
                         case "--slew-ms": options.SlewMs = Milliseconds(args, ++i); break;
                         case "--park-ms": options.ParkMs = Milliseconds(args, ++i); break;
                         case "--home-ms": options.HomeMs = Milliseconds(args, ++i); break;
