@@ -260,6 +260,11 @@ namespace BELLELIX.Tests
                 t.SyncToTarget();
                 Assert.Equal(2, t.RightAscension, 5);
                 Assert.Equal(45 + 7 / 60.0 + 24 / 3600.0, t.Declination, 5);
+
+                // The mount refuses a sync while it moves: the caller is told.
+                t.MoveAxis(TelescopeAxes.axisSecondary, t.AxisRates(TelescopeAxes.axisSecondary)[1].Minimum);
+                Assert.Throws<DriverException>(() => t.SyncToCoordinates(3, 3));
+                t.MoveAxis(TelescopeAxes.axisSecondary, 0);
             });
         }
 
@@ -287,6 +292,13 @@ namespace BELLELIX.Tests
                 Assert.False(t.AtHome);
                 t.FindHome();
                 Assert.True(t.AtHome);
+
+                // A park aborted on its way is no park.
+                var park = System.Threading.Tasks.Task.Run(() => t.Park());
+                WaitUntil(() => t.Action("GetStatusDecoded", "").Contains("slewing=1"), 5000);
+                t.AbortSlew();
+                Assert.ThrowsAny<Exception>(() => park.Wait());
+                Assert.False(t.AtPark);
             });
         }
 
@@ -358,6 +370,14 @@ namespace BELLELIX.Tests
                 Thread.Sleep(2500);
                 Assert.InRange(t.Declination, 1.5 * OneArcSecond, 60 * OneArcSecond);
 
+                // A short RA pulse ending stops RA alone: the Dec pulse runs its full 3 s.
+                t.SyncToCoordinates(6, 0);
+                t.PulseGuide(GuideDirections.guideNorth, 3000);
+                t.PulseGuide(GuideDirections.guideEast, 300);
+                WaitUntil(() => !t.IsPulseGuiding, 6000);
+                Thread.Sleep(2500);
+                Assert.InRange(t.Declination, 15 * OneArcSecond, 60 * OneArcSecond);
+
                 Assert.Equal("OK", t.Action("PulseGuideTest", "S,500"));
                 Assert.True(t.IsPulseGuiding);
                 Assert.Throws<InvalidValueException>(() => t.Action("PulseGuideTest", "X,500"));
@@ -369,6 +389,14 @@ namespace BELLELIX.Tests
         [Fact]
         public void SiteAndTimeAreReadFromAndWrittenToTheMount()
         {
+            // A client that connects a while after it was made gives the mount the time now.
+            ITelescopeV3 late = NewTelescope();
+            Thread.Sleep(3000);
+            late.Connected = true;
+            TimeSpan mountTime = TimeSpan.Parse(late.CommandString(":GL#", false), CultureInfo.InvariantCulture);
+            ((IDisposable)late).Dispose();
+            Assert.InRange((DateTime.Now.TimeOfDay - mountTime).TotalSeconds, -1.5, 1.5);
+
             WithConnected(t =>
             {
                 Assert.True(t.CommandBool(":St -33*30#", false));
@@ -392,7 +420,8 @@ namespace BELLELIX.Tests
 
                 var utc = new DateTime(2025, 3, 5, 21, 5, 9, DateTimeKind.Utc);
                 t.UTCDate = utc;
-                Assert.Equal(utc, t.UTCDate);
+                Thread.Sleep(1000);
+                Assert.InRange(t.UTCDate - utc, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3));
                 DateTime local = utc.ToLocalTime();
                 Assert.Equal(local.ToString("MM/dd/yy", CultureInfo.InvariantCulture), t.CommandString(":GC#", false));
                 Assert.StartsWith(local.ToString("HH:mm", CultureInfo.InvariantCulture), t.CommandString(":GL#", false));

@@ -602,7 +602,7 @@ namespace BELLELIX.Ascom.Telescope.LocalServer
         /// Tries machine-wide Software\Classes first and moves to the current user's classes only
         /// when an exception is thrown; a null subkey from the machine hive ends the method with
         /// nothing written. An exception partway through WriteComKeys also leads to the per-user
-        /// write.
+        /// write, whose own failure is logged and sets the exit code to 1.
         /// </summary>
         private static void RegisterComForView(RegistryView view, string exePathQuoted)
         {
@@ -632,8 +632,11 @@ namespace BELLELIX.Ascom.Telescope.LocalServer
                         WriteComKeys(classes, exePathQuoted);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // Neither hive took the keys: logged, and the process exits with failure.
+                    Log("Register failed: " + ex.Message);
+                    Environment.ExitCode = 1;
                 }
             }
         }
@@ -669,8 +672,11 @@ namespace BELLELIX.Ascom.Telescope.LocalServer
                         WriteShimKeys(classes);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // Neither hive took the keys: logged, and the process exits with failure.
+                    Log("Register shim failed: " + ex.Message);
+                    Environment.ExitCode = 1;
                 }
             }
         }

@@ -457,10 +457,12 @@ namespace BELLELIX.Ascom.Telescope
                             try { lastHr = Marshal.GetHRForException(repairEx); } catch { }
                         }
                     }
-
-                    // Reached when the ProgID is still missing after the single repair, so the
-                    // final error names the unregistered ProgID.
-                    lastException = new Exception("ProgID not registered: ASCOM.BELLELIX.Telescope.Server");
+                    else
+                    {
+                        // Reached when the ProgID is still missing after the single repair, so the
+                        // final error names the unregistered ProgID.
+                        lastException = new Exception("ProgID not registered: ASCOM.BELLELIX.Telescope.Server");
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -573,6 +575,10 @@ namespace BELLELIX.Ascom.Telescope
                     Process[] existing = Process.GetProcessesByName("BELLELIX.Ascom.Telescope.LocalServer");
                     if (existing != null && existing.Length > 0)
                     {
+                        foreach (Process p in existing)
+                        {
+                            p.Dispose();
+                        }
                         return;
                     }
                 }
@@ -600,7 +606,7 @@ namespace BELLELIX.Ascom.Telescope
                     WorkingDirectory = Path.GetDirectoryName(exePath) ?? string.Empty,
                 };
 
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
                 _logger?.LogMessage("LocalServer", "Started: " + exePath);
             }
             catch (Exception ex)
@@ -776,8 +782,9 @@ namespace BELLELIX.Ascom.Telescope
         }
 
         /// <summary>
-        /// Disconnects through the Connected setter only when connected, then disposes the logger.
-        /// All errors are swallowed so Dispose does not throw.
+        /// Disconnects through the Connected setter only when connected, releases a remote that
+        /// Action created without a connect, then disposes the logger. All errors are swallowed so
+        /// Dispose does not throw.
         /// </summary>
         public void Dispose()
         {
@@ -791,6 +798,8 @@ namespace BELLELIX.Ascom.Telescope
             catch
             {
             }
+
+            ReleaseRemote();
 
             try { _logger?.Dispose(); } catch { }
             _logger = null;

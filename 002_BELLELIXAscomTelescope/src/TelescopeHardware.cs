@@ -1178,8 +1178,8 @@ namespace BELLELIX.Ascom.Telescope
 
         /// <summary>
         /// Sends the new RA and Dec, then the sync command, and reads its '#'-terminated reply.
-        /// Failures inside the try are logged and not rethrown, so only EnsureConnected and the
-        /// first position read can make Sync throw.
+        /// Failures inside the try are logged and rethrown, so the caller learns that the mount
+        /// was not synced.
         /// </summary>
         public void SyncToLx200(
             string cmdSetRaTemplate,
@@ -1197,7 +1197,7 @@ namespace BELLELIX.Ascom.Telescope
             // result; a timeout here propagates to the caller.
             _ = QueryRawEquatorialPosition(cmdGetRa, cmdGetDec, logger);
             // Everything from here on is caught below, so a rejected RA/Dec or a sync reply that
-            // reads as an error still lets Sync return normally.
+            // reads as an error is logged before it reaches the caller.
             try
             {
                 var raHms = FormatRaHms(rightAscensionHours);
@@ -1220,7 +1220,7 @@ namespace BELLELIX.Ascom.Telescope
                 }
 
                 // Reply text containing error-like words (see LooksLikeUnsupportedCommand) becomes
-                // an exception, which the catch below logs.
+                // an exception, which the catch below logs and rethrows.
                 if (LooksLikeUnsupportedCommand(syncReply))
                 {
                     throw new DriverException("Mount sync command not supported: " + syncReply);
@@ -1245,15 +1245,15 @@ namespace BELLELIX.Ascom.Telescope
                     // Do not skew RA/Dec reporting with offsets when using software sync.
                     _lastPositionUtc = DateTime.MinValue;
                 }
-                logger?.LogMessage("Hardware.SyncFallback", "Using software sync offset. " + ex.Message);
-                // We keep this non-fatal for this specific mount model.
+                logger?.LogMessage("Hardware.SyncFallback", "Sync failed. " + ex.Message);
+                throw;
             }
         }
 
         /// <summary>
         /// Sends the park command, waits for the mount to go idle when a status command is
-        /// configured, then marks the mount parked and turns tracking off. If the wait throws, the
-        /// mount is left not parked with tracking cleared.
+        /// configured, then marks the mount parked and turns tracking off. If the wait throws, or an
+        /// AbortSlew comes during it, the mount is left not parked with tracking cleared.
         /// </summary>
         public void Park(string cmdPark, TraceLogger logger)
         {
@@ -1289,7 +1289,14 @@ namespace BELLELIX.Ascom.Telescope
                     WaitForIdle(statusCmd, timeout, TimeSpan.FromSeconds(3), logger);
                 }
 
-                // Reached only when the wait succeeded or no status command is configured.
+                // An AbortSlew from another thread during the wait leaves the mount not parked.
+                if (Volatile.Read(ref _abortCounter) != abortSnapshot)
+                {
+                    throw new DriverException("Park aborted.");
+                }
+
+                // Reached only when the wait succeeded without an abort or no status command is
+                // configured.
                 lock (_stateSync)
                 {
                     _isAtPark = true;
@@ -1493,6 +1500,10 @@ namespace BELLELIX.Ascom.Telescope
                                 // Tracking is turned on only after this idle wait; a timeout here
                                 // throws and skips tracking.
                                 WaitForIdle(cmdStatus, remaining, TimeSpan.FromSeconds(1), logger);
+                                if (Volatile.Read(ref _abortCounter) != abortSnapshot)
+                                {
+                                    throw new DriverException("Unpark aborted.");
+                                }
                                 ApplyTrackingStateAfterOperation(true, logger);
                                 return;
                             }
@@ -1518,6 +1529,10 @@ namespace BELLELIX.Ascom.Telescope
                                     remaining = TimeSpan.FromSeconds(1);
                                 }
                                 WaitForIdle(cmdStatus, remaining, TimeSpan.FromSeconds(1), logger);
+                                if (Volatile.Read(ref _abortCounter) != abortSnapshot)
+                                {
+                                    throw new DriverException("Unpark aborted.");
+                                }
                                 ApplyTrackingStateAfterOperation(true, logger);
                                 return;
                             }
@@ -1628,6 +1643,7 @@ namespace BELLELIX.Ascom.Telescope
         public void FindHome(string cmdHome, string cmdStatus, TraceLogger logger)
         {
             EnsureConnected();
+            var abortSnapshot = Volatile.Read(ref _abortCounter);
             logger?.LogMessage("Hardware.FindHome", cmdHome ?? string.Empty);
             LogStateSnapshot(logger, "Hardware.FindHome.State", "before-send");
             // The idle precheck applies only when the home command is the one stored in Cmd_OG.
@@ -1658,6 +1674,12 @@ namespace BELLELIX.Ascom.Telescope
                     // for one second.
                     var timeout = TimeSpan.FromSeconds(Math.Max(1, DriverSettings.HomeTimeoutSec));
                     WaitForIdle(cmdStatus, timeout, TimeSpan.FromSeconds(1), logger);
+                }
+
+                // An AbortSlew from another thread during the wait leaves the mount not at home.
+                if (Volatile.Read(ref _abortCounter) != abortSnapshot)
+                {
+                    throw new DriverException("FindHome aborted.");
                 }
 
                 // Without a status command the mount is treated as homed immediately after
@@ -2417,11 +2439,11 @@ namespace BELLELIX.Ascom.Telescope
                 var nowUtc = DateTime.UtcNow;
                 if (axis == PulseGuideAxis.RightAscension)
                 {
-                    // A reversal on the same axis first sends the stop-all command; a pulse in the
-                    // same direction replaces the old one without a stop.
+                    // A reversal on the same axis first sends the stop for the old direction; a
+                    // pulse in the same direction replaces the old one without a stop.
                     if (_pulseGuideRaDirection != 0 && _pulseGuideRaDirection != directionSign)
                     {
-                        pendingStopCommand = DriverSettings.CmdStopAll;
+                        pendingStopCommand = GetPulseGuideStopCommand(axis, _pulseGuideRaDirection);
                     }
 
                     // The old timer is detached for disposal after the lock is released.
@@ -2441,7 +2463,7 @@ namespace BELLELIX.Ascom.Telescope
                 {
                     if (_pulseGuideDecDirection != 0 && _pulseGuideDecDirection != directionSign)
                     {
-                        pendingStopCommand = DriverSettings.CmdStopAll;
+                        pendingStopCommand = GetPulseGuideStopCommand(axis, _pulseGuideDecDirection);
                     }
 
                     timerToDispose = _pulseGuideDecTimer;
@@ -2510,13 +2532,13 @@ namespace BELLELIX.Ascom.Telescope
                 return;
             }
 
-            // sendStop is true here, so an expiring pulse sends the stop-all command.
+            // sendStop is true here, so an expiring pulse sends its axis's stop command.
             timerState.Owner.CancelPulseGuideAxis(timerState.Axis, timerState.Generation, true, timerState.Logger);
         }
 
         /// <summary>
         /// Ends the pulse on one axis if the generation still matches: clears its direction and
-        /// deadline, bumps its generation, and optionally sends the stop-all command outside the
+        /// deadline, bumps its generation, and optionally sends the axis's stop command outside the
         /// lock. A stale generation returns without any change.
         /// </summary>
         private void CancelPulseGuideAxis(PulseGuideAxis axis, int generation, bool sendStop, TraceLogger logger)
@@ -2544,10 +2566,11 @@ namespace BELLELIX.Ascom.Telescope
                     _pulseGuideRaUntilUtc = DateTime.MinValue;
                     _pulseGuideRaGeneration++;
                     // The stop needs a caller that asked for it, an active axis, a live connection
-                    // and a configured stop-all command.
+                    // and a configured stop command; it stops this axis only, so a pulse on the
+                    // other axis runs on.
                     if (sendStop && directionSign != 0 && _isConnected)
                     {
-                        stopCommand = DriverSettings.CmdStopAll;
+                        stopCommand = GetPulseGuideStopCommand(axis, directionSign);
                         shouldStop = !string.IsNullOrWhiteSpace(stopCommand);
                     }
                 }
@@ -2566,7 +2589,7 @@ namespace BELLELIX.Ascom.Telescope
                     _pulseGuideDecGeneration++;
                     if (sendStop && directionSign != 0 && _isConnected)
                     {
-                        stopCommand = DriverSettings.CmdStopAll;
+                        stopCommand = GetPulseGuideStopCommand(axis, directionSign);
                         shouldStop = !string.IsNullOrWhiteSpace(stopCommand);
                     }
                 }

@@ -61,10 +61,10 @@ namespace BELLELIX.Ascom.Telescope
         private string _clientInstanceId;
 
         /// <summary>
-        /// Set at construction and changed only by the UTCDate setter; the getter returns this
-        /// stored value, which does not advance with the clock.
+        /// The client's UTCDate as an offset from the system clock: zero until the UTCDate setter
+        /// changes it, so UTCDate always advances with the clock from the value last set.
         /// </summary>
-        private DateTime _utcDate = DateTime.UtcNow;
+        private TimeSpan _utcDateOffset = TimeSpan.Zero;
         private bool _doesRefraction;
         /// <summary>
         /// 7.5 / 3600 = 0.0020833 degrees per second, that is 7.5 arcseconds per second, about half
@@ -570,9 +570,9 @@ namespace BELLELIX.Ascom.Telescope
                     // Many apps set these before connecting.
                     try
                     {
-                        // Pushes the stored UTC date and the stored site to the mount; a failure
-                        // here is logged and the connection stays up.
-                        _hardware.ApplyUtcDate(_utcDate, DriverSettings.SiteLatitude, DriverSettings.SiteLongitude, _logger);
+                        // Pushes the client's current UTC date and the stored site to the mount; a
+                        // failure here is logged and the connection stays up.
+                        _hardware.ApplyUtcDate(DateTime.UtcNow + _utcDateOffset, DriverSettings.SiteLatitude, DriverSettings.SiteLongitude, _logger);
                     }
                     catch (Exception ex)
                     {
@@ -736,10 +736,9 @@ namespace BELLELIX.Ascom.Telescope
                 }
                 catch (Exception ex)
                 {
-                    // Every failure, including not being connected, is logged and turned into 0.0
-                    // instead of an exception.
+                    // Every failure, including not being connected, is logged and rethrown.
                     _logger?.LogMessage("Altitude", "Failed: " + ex.GetType().Name + ": " + ex.Message);
-                    return 0.0;
+                    throw;
                 }
             }
         }
@@ -846,7 +845,7 @@ namespace BELLELIX.Ascom.Telescope
                 catch (Exception ex)
                 {
                     _logger?.LogMessage("Azimuth", "Failed: " + ex.GetType().Name + ": " + ex.Message);
-                    return 0.0;
+                    throw;
                 }
             }
         }
@@ -1582,13 +1581,14 @@ namespace BELLELIX.Ascom.Telescope
             get
             {
                 LogCall("Tracking", null);
+                EnsureConnected();
                 try
                 {
                     return _hardware.IsTracking;
                 }
                 catch
                 {
-                    // If hardware isn't connected or query fails, report tracking as off.
+                    // If the hardware state cannot be read, report tracking as off.
                     return false;
                 }
             }
@@ -1668,19 +1668,20 @@ namespace BELLELIX.Ascom.Telescope
             get
             {
                 LogCall("UTCDate", null);
-                return _utcDate;
+                return DateTime.UtcNow + _utcDateOffset;
             }
             set
             {
                 LogCall("UTCDate", value.ToString("o"));
                 // Normalized first so the mount always receives a UTC value, e.g. a local 22:00 at
-                // UTC+2 is stored as 20:00 UTC.
-                _utcDate = NormalizeToUtc(value);
+                // UTC+2 is taken as 20:00 UTC.
+                DateTime utcDate = NormalizeToUtc(value);
+                _utcDateOffset = utcDate - DateTime.UtcNow;
                 if (Connected && _hardware.IsConnected)
                 {
                     try
                     {
-                        _hardware.ApplyUtcDate(_utcDate, DriverSettings.SiteLatitude, DriverSettings.SiteLongitude, _logger);
+                        _hardware.ApplyUtcDate(utcDate, DriverSettings.SiteLatitude, DriverSettings.SiteLongitude, _logger);
                     }
                     catch (Exception ex)
                     {
