@@ -2,6 +2,8 @@
  * The settings job: DriverSettings saved to the Profile stand-in and loaded back, Load's one-time
  * upgrade of the serial timeouts, and the settings dialog that edits them (needs a display).
  */
+using System;
+using System.Threading;
 using ASCOM.Utilities;
 using BELLELIX.Ascom.Telescope;
 using Xunit;
@@ -12,6 +14,16 @@ namespace BELLELIX.Tests
 {
     public class SettingsTests
     {
+        /// <summary>
+        /// Mono's registry writes each changed key to disk on a timer three seconds after the
+        /// change. Waiting that long when the test domain unloads lets those timers run first, so
+        /// the unload does not abort the timer thread while it sorts them, which can hang the run.
+        /// </summary>
+        static SettingsTests()
+        {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Thread.Sleep(3500);
+        }
+
         [Fact]
         public void SavedValuesAreWhatTheNextLoadGives()
         {
