@@ -75,15 +75,15 @@ namespace BELLELIX.Ascom.Telescope
         {
             try
             {
-                string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                if (string.IsNullOrWhiteSpace(lad))
+                string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                if (string.IsNullOrWhiteSpace(localAppData))
                 {
                     return null;
                 }
 
                 // CreateDirectory does nothing when the folder already exists, so repeated calls
                 // on the same day reuse it.
-                string dir = Path.Combine(lad, "BELLELIX", "ASCOMTrace", DateTime.Now.ToString("yyyy-MM-dd"));
+                string dir = Path.Combine(localAppData, "BELLELIX", "ASCOMTrace", DateTime.Now.ToString("yyyy-MM-dd"));
                 Directory.CreateDirectory(dir);
 
                 // Directory separators in the trace type become underscores so it stays a single
@@ -345,12 +345,12 @@ namespace BELLELIX.Ascom.Telescope
                     {
                         // Errors from the activator are swallowed here so the direct ITelescopeV3
                         // check below still runs on the same object.
-                        if (active is IMXHDServerActivator activator2)
+                        if (active is IMXHDServerActivator activator)
                         {
-                            object instance = activator2.CreateTelescopeServer();
-                            if (instance is ITelescopeV3 telescope2)
+                            object instance = activator.CreateTelescopeServer();
+                            if (instance is ITelescopeV3 telescope)
                             {
-                                _remote = telescope2;
+                                _remote = telescope;
                                 TryRegisterClientWithRemote();
                                 try { _logger?.LogMessage("LocalServer", "Connected via ROT activator (retry loop)."); } catch { }
                                 return;
@@ -361,9 +361,9 @@ namespace BELLELIX.Ascom.Telescope
                     {
                     }
 
-                    if (active is ITelescopeV3 remote2)
+                    if (active is ITelescopeV3 remoteTelescope)
                     {
-                        _remote = remote2;
+                        _remote = remoteTelescope;
                         TryRegisterClientWithRemote();
                         try { _logger?.LogMessage("LocalServer", "Connected via ROT active object (retry loop)."); } catch { }
                         return;
@@ -390,12 +390,12 @@ namespace BELLELIX.Ascom.Telescope
                             lastPhase = "CreateInstance";
                             // Activator.CreateInstance asks COM to activate the class, and COM may
                             // launch the server process to do so.
-                            object instance3 = Activator.CreateInstance(serverType);
+                            object instance = Activator.CreateInstance(serverType);
                             lastPhase = "QueryInterface(ITelescopeV3)";
                             // A created object without ITelescopeV3 leaves _remote null and is
                             // recorded as an InvalidCastException, so the loop tries again on the
                             // next pass.
-                            _remote = instance3 as ITelescopeV3;
+                            _remote = instance as ITelescopeV3;
                             if (_remote == null)
                             {
                                 var qiEx = new InvalidCastException("Created COM object does not support ITelescopeV3 (IID=" + typeof(ITelescopeV3).GUID.ToString("B") + ").");
@@ -812,11 +812,7 @@ namespace BELLELIX.Ascom.Telescope
         /// </summary>
         private ITelescopeV3 Remote
         {
-            get
-            {
-                ITelescopeV3 remote = _remote ?? throw new NotConnectedException("LocalServer is not connected.");
-                return remote;
-            }
+            get { return _remote ?? throw new NotConnectedException("LocalServer is not connected."); }
         }
 
         /// <summary>
