@@ -801,10 +801,10 @@ namespace BELLELIX.Ascom.Telescope
             return new AxisRatesCollection(
                 new IRate[]
                 {
-                    new Rate(0.0004, 0.003999),
-                    new Rate(0.004, 0.007999),
-                    new Rate(0.008, 0.132999),
-                    new Rate(0.133, 4.16)
+                    new Rate(TelescopeHardware.AxisRateMin, TelescopeHardware.AxisRateGuideUpperBound),
+                    new Rate(TelescopeHardware.AxisRateCenterLowerBound, TelescopeHardware.AxisRateCenterUpperBound),
+                    new Rate(TelescopeHardware.AxisRateFindLowerBound, TelescopeHardware.AxisRateFindUpperBound),
+                    new Rate(TelescopeHardware.AxisRateSlewLowerBound, TelescopeHardware.AxisRateMax)
                 });
         }
 
