@@ -13,7 +13,6 @@ using System.Threading;
 using System.Windows.Forms;
 using ASCOM.BELLELIX.Def;
 using Microsoft.Win32;
-using BELLELIX.Ascom.Telescope.LocalServer;
 using Timer = System.Threading.Timer;
 
 namespace BELLELIX.Ascom.Telescope.LocalServer

@@ -3403,17 +3403,17 @@ namespace BELLELIX.Ascom.Telescope
                 }
             }
 
-            var raw_response = QueryHashTerminated(cmd, logger);
+            var rawResponse = QueryHashTerminated(cmd, logger);
             // The sign flip mirrors the negation in FormatUtcOffsetHours, so callers read back the
             // sign convention they wrote. Example: "+05" is returned as "-05".
             if (IsUtcOffsetReadCommand(cmd))
             {
-                var adjusted = InvertSignedResponse(raw_response);
+                var adjusted = InvertSignedResponse(rawResponse);
                 logger?.LogMessage("Hardware.RxAdjusted", adjusted);
                 return adjusted;
             }
 
-            return raw_response;
+            return rawResponse;
         }
 
         /// <summary>
